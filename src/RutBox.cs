@@ -47,7 +47,7 @@ namespace CustomControls
 					// check.
 					long number = long.Parse(Value.Substring(0, Value.Length - 1));
 					string checkDigit = Value.Substring(Value.Length - 1, 1);
-					return checkDigit == GetModulus11CheckDigit(number);
+					return checkDigit.ToUpper() == GetModulus11CheckDigit(number);
 				}
 				else
 				{
