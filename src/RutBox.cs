@@ -97,6 +97,13 @@ namespace CustomControls
 		{
 			base.OnPreviewTextInput(e);
 
+			// Input that is not exactly one character (IME composition, a surrogate pair) is refused.
+			if (e.Text.Length != 1)
+			{
+				e.Handled = true;
+				return;
+			}
+
 			var c = Convert.ToChar(e.Text);
 
 			if (!char.IsDigit(c)
@@ -130,7 +137,8 @@ namespace CustomControls
 				e.CancelCommand();
 				pastedText = GetRutWithoutSeparators(pastedText);
 
-				if (Regex.IsMatch(pastedText, Pattern, RegexPatternOption))
+				if (Regex.IsMatch(pastedText, Pattern, RegexPatternOption)
+					&& pastedText.Length <= MaxLengthAllowed)
 				{
 					Text = pastedText;
 					SelectionStart = Text.Length;
