@@ -157,22 +157,22 @@ namespace CustomControls
 		/// </summary>
 		private string GetModulus11CheckDigit(long number)
 		{
-			long factor = 0;
-			int x = 2;
+			long sum = 0;
+			int weight = 2;
 
 			while (number != 0)
 			{
-				x = x > 7 ? 2 : x;
-				factor += number % 10 * x;
+				weight = weight > 7 ? 2 : weight;
+				sum += number % 10 * weight;
 				number /= 10;
-				x += 1;
+				weight += 1;
 			}
 
 			// Result is 1..11; 10 maps to "K" and 11 to "0", so the check digit is always one
 			// character.
-			factor = 11 - factor % 11;
+			sum = 11 - sum % 11;
 
-			switch (factor)
+			switch (sum)
 			{
 				case 10:
 					return "K";
@@ -181,7 +181,7 @@ namespace CustomControls
 					return "0";
 
 				default:
-					return factor.ToString();
+					return sum.ToString();
 			}
 		}
 
