@@ -185,10 +185,9 @@ namespace CustomControls
 			}
 		}
 
-		private string GetRutWithoutSeparators(string rutWitSeparators)
+		private string GetRutWithoutSeparators(string rutWithSeparators)
 		{
-			rutWitSeparators = rutWitSeparators.Replace(GroupSeparator, string.Empty).Replace(ComponentSeparator, string.Empty);
-			return rutWitSeparators;
+			return rutWithSeparators.Replace(GroupSeparator, string.Empty).Replace(ComponentSeparator, string.Empty);
 		}
 
 		private void UseMask()
