@@ -127,11 +127,11 @@ namespace CustomControls
 
 		private void RutBox_OnPaste(object sender, DataObjectPastingEventArgs e)
 		{
-			var isText = e.SourceDataObject.GetDataPresent(System.Windows.DataFormats.UnicodeText, true);
+			var isText = e.SourceDataObject.GetDataPresent(DataFormats.UnicodeText, true);
 
 			if (isText)
 			{
-				var pastedText = e.SourceDataObject.GetData(System.Windows.DataFormats.UnicodeText) as string;
+				var pastedText = e.SourceDataObject.GetData(DataFormats.UnicodeText) as string;
 				// The default paste is cancelled so separators in the clipboard text never reach
 				// Text.
 				e.CancelCommand();
